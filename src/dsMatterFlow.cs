@@ -63,7 +63,7 @@ namespace DatabaseSynchronizer
             public long xRetSellMatterFlow_ { get { return (long)this["xRetSellMatterFlow_"]; } }
         }
 
-        public class tMatterFlowFifoDataTable : Table<DataRow>
+        public class tMatterFlowFifoDataTable : Table<tMatterFlowFifoRow>
         {
             public tMatterFlowFifoDataTable() : base("tMatterFlowFifo", "xMatterFlow_", typeof(long), "xRow", typeof(int), "xFifoAmount", typeof(float), "xFifoPrice", typeof(long))
             {
@@ -74,6 +74,11 @@ namespace DatabaseSynchronizer
             {
                 Rows.Add(xMatterFlow_, xRow, xFifoAmount, xFifoPrice);
             }
+        }
+
+        public class tMatterFlowFifoRow : DataRow
+        {
+            public tMatterFlowFifoRow(DataRowBuilder builder) : base(builder) { }
         }
     }
 }
