@@ -46,12 +46,9 @@ namespace DatabaseSynchronizer.Tests
         [Fact]
         public void CalcMatterFlowCostsAPeriodFifo()
         {
-            DataTier.GetTableData(@"insert into tMaster values (101, 21, 1, 1) insert into tMaster values (102, 21, 1, 1)
-                insert into tMaster values (103, 21, 2, 1) insert into tMaster values (104, 21, 4, 1) insert into tMaster values (105, 21, 2, 1)
-                insert into tDetails values (1001, 101, 1, 10, 100) insert into tDetails values (1002, 102, 1, 10, 120)
-                insert into tDetails values (1003, 103, 1, 15, 130) insert into tDetails values (1004, 104, 1, 3, 0)
-                insert into tDetails values (1005, 105, 1, 6, 140) insert into tRetSell values (1004, 1003)
-                insert into tMatterSerial values ('S1', 1) insert into tMatterSerial values ('S2', 1)
+            DataTier.GetTableData(@"insert into tMaster values (101, 21, 1, 1), (102, 21, 1, 1), (103, 21, 2, 1), (104, 21, 4, 1), (105, 21, 2, 1)
+                insert into tDetails values (1001, 101, 1, 10, 100), (1002, 102, 1, 10, 120), (1003, 103, 1, 15, 130), (1004, 104, 1, 3, 0), (1005, 105, 1, 6, 140)
+                insert into tRetSell values (1004, 1003) insert into tMatterSerial values ('S1', 1), ('S2', 1)
                 insert into tMatterSerialFlow values (1, 'S2', 1, 101, 1001)", Cnn);
             const string fifo = "select f.* from tMatterFlowFifo f inner join tMatterFlow m on m.x_ = f.xMatterFlow_ where m.xPeriod_ = 21 order by 1, 2";
             for (int run = 0; run < 2; run++)
@@ -66,9 +63,8 @@ namespace DatabaseSynchronizer.Tests
         [Fact]
         public void CalcMatterFlowFifoCostsOneMatterAndItsShortfall()
         {
-            DataTier.GetTableData(@"insert into tMaster values (201, 31, 1, 1) insert into tMaster values (202, 32, 1, 1) insert into tMaster values (203, 32, 2, 1)
-                insert into tDetails values (2001, 201, 6, 10, 30) insert into tDetails values (2002, 201, 6, 30, 50)
-                insert into tDetails values (2003, 202, 5, 4, 50) insert into tDetails values (2004, 203, 5, 6, 70) insert into tDetails values (2005, 203, 6, 3, 70)", Cnn);
+            DataTier.GetTableData(@"insert into tMaster values (201, 31, 1, 1), (202, 32, 1, 1), (203, 32, 2, 1)
+                insert into tDetails values (2001, 201, 6, 10, 30), (2002, 201, 6, 30, 50), (2003, 202, 5, 4, 50), (2004, 203, 5, 6, 70), (2005, 203, 6, 3, 70)", Cnn);
             DataTier.CalcMatterFlow(32, Cnn);
             DataTier.GetTableData("delete from tMatterFlowFifo where xMatterFlow_ in (2004, 2005)", Cnn);
             const string fifo = "select * from tMatterFlowFifo where xMatterFlow_ in (2004, 2005) order by 1, 2";
