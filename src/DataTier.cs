@@ -221,9 +221,9 @@ namespace DatabaseSynchronizer
 
                         fifoList.Add(new matterFlowFifoItem(dr.x_, drRow, fifoAmount, avgPrice, m));
 
-                        // A return of this sale is priced at the cost of the slice just taken and
-                        // is recorded as its own slice.
-                        if (dataRetSellDest.Any(x => x.xSellMatterFlow_ == dr.x_))
+                        // A return of this sale is priced at the cost of its first slice and is
+                        // recorded once, as its own slice.
+                        if (drRow == 1 && dataRetSellDest.Any(x => x.xSellMatterFlow_ == dr.x_))
                         {
                             var xRetSellMatterFlow_ = dataRetSellDest.First(y => y.xSellMatterFlow_ == dr.x_).xRetSellMatterFlow_;
 

@@ -54,7 +54,7 @@ namespace DatabaseSynchronizer.Tests
             for (int run = 0; run < 2; run++)
             {
                 DataTier.CalcMatterFlow(21, Cnn);
-                Assert.Equal("1003,1,10,100;1003,2,5,120;1004,1,3,100;1005,1,5,120;1005,2,1,120", Rows(fifo));
+                Assert.Equal("1003,1,10,100;1003,2,5,120;1004,1,3,100;1005,1,5,120;1005,2,1,100", Rows(fifo));
                 Assert.Equal("1,1,2", Rows("select xMatter_, xDepot_, xAmount from tInventory where xPeriod_ = 21"));
             }
             Assert.Equal("S2", Rows("select xSerial from tMatterSerial where xMatter_ = 1"));
