@@ -101,7 +101,11 @@ namespace DatabaseSynchronizer
 	
                 exec dbo.spCalcMatterFlow @xPeriod_ = @xPeriod_, @xMatter_ = -2, @xDepot_ = -2, @xMaster_ = -2, @xKind = -2, @xCalcKind = 1, @xCalcFifo = 0, @xCalcInventory = 0";
 
-            GetTableData(Command, Connection);
+            // Unlike GetTableData, a failure of this batch throws, so nothing is computed from a
+            // partly rebuilt period.
+            var da = new SqlDataAdapter(Command, Connection);
+            da.SelectCommand.CommandTimeout = 5000;
+            da.Fill(new DataTable());
 
             // This must follow the batch above because it reads the rebuilt tMatterFlow rows.
             CalcMatterFlowFifo(xPeriod_, -2, Connection);
@@ -118,7 +122,10 @@ namespace DatabaseSynchronizer
                 
                 exec dbo.spCalcMatterInventory @xPeriod_ = @xPeriod_, @xMatter_ = -2, @xDepot_ = -2, @xCalcKind  =  1 ";
 
-            GetTableData(Command, Connection);
+            // As above, a failure throws instead of leaving stale balances.
+            var da = new SqlDataAdapter(Command, Connection);
+            da.SelectCommand.CommandTimeout = 5000;
+            da.Fill(new DataTable());
         }
 
         /// <summary>
