@@ -90,9 +90,11 @@ namespace DatabaseSynchronizer
         /// </summary>
         public static List<string> GetInstalledSoftwares(string Subkey)
         {
-            RegistryKey rk = Registry.LocalMachine.OpenSubKey(Subkey);
-            List<string> getArr = new List<string>(rk.GetSubKeyNames());
-            return getArr;
+            using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(Subkey))
+            {
+                List<string> getArr = new List<string>(rk.GetSubKeyNames());
+                return getArr;
+            }
         }
 
         /// <summary>
@@ -100,8 +102,10 @@ namespace DatabaseSynchronizer
         /// </summary>
         public static object GetRegistryValue(string Subkey, string Key)
         {
-            RegistryKey rk = Registry.LocalMachine.OpenSubKey(Subkey);
-            return rk.GetValue(Key);
+            using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(Subkey))
+            {
+                return rk.GetValue(Key);
+            }
         }
 
         /// <summary>
