@@ -8,12 +8,12 @@ namespace DatabaseSynchronizer
     /// </summary>
     public class MyProcess : Process
     {
-        private CheckBox v;
+        private CheckBox checkBox;
 
         public CheckBox chk
         {
-            get { return v; }
-            set { v = value; }
+            get { return checkBox; }
+            set { checkBox = value; }
         }
 
         public MyProcess(CheckBox chk)
