@@ -185,7 +185,7 @@ namespace DatabaseSynchronizer
             var DistinctMatter = dataMatterFlowOutput.Select(dr => dr.xMatter_).Distinct();
 
 
-            var fifoTabel = new dsMatterFlow.tMatterFlowFifoDataTable();
+            var fifoTable = new dsMatterFlow.tMatterFlowFifoDataTable();
 
             var fifoList = new List<matterFlowFifoItem>();
 
@@ -203,7 +203,7 @@ namespace DatabaseSynchronizer
 
                 foreach (var dr in dataMfDest)
                 {
-                    long avgPrice = 0;
+                    long fifoPrice = 0;
 
                     int drRow = 1;
 
@@ -213,7 +213,7 @@ namespace DatabaseSynchronizer
                     {
                         var destInput = dataMfDestInput.First(x => x.xRem > 0);
 
-                        avgPrice = destInput.xPrice;
+                        fifoPrice = destInput.xPrice;
 
                         var xRem = destInput.xRem;
 
@@ -226,7 +226,7 @@ namespace DatabaseSynchronizer
 
                         destInput.xRem = xRem - fifoAmount;
 
-                        fifoList.Add(new matterFlowFifoItem(dr.x_, drRow, fifoAmount, avgPrice, m));
+                        fifoList.Add(new matterFlowFifoItem(dr.x_, drRow, fifoAmount, fifoPrice, m));
 
                         // A return of this sale is priced at the cost of its first slice and is
                         // recorded once, as its own slice.
@@ -237,7 +237,7 @@ namespace DatabaseSynchronizer
                             // First throws if the return row is not among this matter's inputs.
                             var mfRet = dataMfDestInput.First(x => x.x_ == xRetSellMatterFlow_);
 
-                            mfRet.xPrice = avgPrice;
+                            mfRet.xPrice = fifoPrice;
 
                             fifoList.Add(new matterFlowFifoItem(xRetSellMatterFlow_, 1, mfRet.xAmount, mfRet.xPrice, m));
 
@@ -252,7 +252,7 @@ namespace DatabaseSynchronizer
                     if (dr.xAmount - dr.xRemUsed > 0)
                     {
                         if (dataMfDestInput.Count > 0)
-                            fifoList.Add(new matterFlowFifoItem(dr.x_, drRow, dr.xAmount - dr.xRemUsed, avgPrice, m));
+                            fifoList.Add(new matterFlowFifoItem(dr.x_, drRow, dr.xAmount - dr.xRemUsed, fifoPrice, m));
                         else
                             fifoList.Add(new matterFlowFifoItem(dr.x_, drRow, dr.xAmount - dr.xRemUsed, dr.xAveragePrice, m));
                     }
@@ -266,7 +266,7 @@ namespace DatabaseSynchronizer
             {
                 try
                 {
-                    fifoTabel.AddtMatterFlowFifoRow(f.xMatterFlow_, f.xRow, f.xFifoAmount, f.xFifoPrice);
+                    fifoTable.AddtMatterFlowFifoRow(f.xMatterFlow_, f.xRow, f.xFifoAmount, f.xFifoPrice);
                 }
                 catch
                 {
@@ -285,7 +285,7 @@ namespace DatabaseSynchronizer
                     bulkCopy.DestinationTableName = "dbo.tMatterFlowFifo";
                     try
                     {
-                        bulkCopy.WriteToServer(fifoTabel);
+                        bulkCopy.WriteToServer(fifoTable);
                     }
                     catch (System.Exception)
                     {
