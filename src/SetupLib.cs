@@ -92,8 +92,7 @@ namespace DatabaseSynchronizer
         {
             using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(Subkey))
             {
-                List<string> getArr = new List<string>(rk.GetSubKeyNames());
-                return getArr;
+                return new List<string>(rk.GetSubKeyNames());
             }
         }
 
@@ -169,7 +168,7 @@ namespace DatabaseSynchronizer
                 return false;
             }
 
-            SqlConnection cnn = null;
+            SqlConnection cnn;
 
             if (IntegritySecurity)
             {
